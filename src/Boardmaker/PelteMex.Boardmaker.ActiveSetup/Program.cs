@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
@@ -23,8 +24,8 @@ namespace PelteMex.Boardmaker.ActiveSetup
 
 			// Append new history to setup history
 			string[] history = (string[])installerKey.GetValue("ActiveSetupHistory", new string[0], RegistryValueOptions.None);
-			System.Collections.Generic.List<string> historyList = new System.Collections.Generic.List<string>(history);
-			historyList.Insert(0, Assembly.GetExecutingAssembly().GetName().Version.ToString() + " @ " + System.DateTime.Now + " ReplaceAllUserData=" + replaceAllUserData);
+			List<string> historyList = new List<string>(history);
+			historyList.Insert(0, Assembly.GetExecutingAssembly().GetName().Version.ToString() + " @ " + DateTime.Now + " ReplaceAllUserData=" + replaceAllUserData);
 			if (historyList.Count > 6)
 			{
 				historyList.RemoveRange(6, historyList.Count - 6);
